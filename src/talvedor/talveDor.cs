@@ -271,9 +271,9 @@ namespace Resto.Front.Api.talvedor
                         PaymentApi.Send(item.path, item.request_string, out var error, out var network_error);
                         if (string.IsNullOrEmpty(error))
                         {
-                            // The predicate matches on orderId alone, not on path. Which of the
-                            // matching items TryUpdateItem marks is left to the storage.
-                            offlineQueueStorage.TryUpdateItem(x => x.orderId == item.orderId, x => x.sended = true, true);
+                            // TryUpdateItem marks the first match, so the predicate names this
+                            // item: its order, its path and not yet sent.
+                            offlineQueueStorage.TryUpdateItem(x => x.orderId == item.orderId && x.path == item.path && !x.sended, x => x.sended = true, true);
                         }
                         else
                         {
