@@ -22,7 +22,7 @@ using System.Threading.Tasks;
 
 namespace MelnobexServer
 {
-    public class LoyaltyServer : IDisposable
+    public class LoyaltyServer
     {
         private class Sale
         {
@@ -64,7 +64,10 @@ namespace MelnobexServer
             });
         }
 
-        public void Dispose() => listener.Close();
+        /// <summary>
+        /// Stops answering; Start answers again with the same clients and sales.
+        /// </summary>
+        public void Stop() => listener.Stop();
 
         private void Handle(HttpListenerContext context)
         {
