@@ -99,6 +99,8 @@ namespace FrontHost
             return true;
         }
 
+        private IPaymentProcessor ProcessorOf(IPaymentType type) => processors.GetValueOrDefault(((PaymentType)type).PaymentSystemKey ?? "");
+
         private static decimal Number(string word) => decimal.Parse(word, CultureInfo.InvariantCulture);
 
         private void NewOrder(string[] words)
@@ -114,7 +116,7 @@ namespace FrontHost
         private void AddPayment(string[] words)
         {
             var type = paymentTypes.Single(t => t.Name == words[1]);
-            processors.TryGetValue(type.PaymentSystemKey ?? "", out var processor);
+            var processor = ProcessorOf(type);
             processor?.CollectData(order.Id, type.Id, null, this, this, null);
             var sum = words.Length > 2 && words[2] != "prepay" ? Number(words[2]) : processor == null ? order.ResultSum - order.Payments.Sum(p => p.Sum) : 0m;
             var item = new PaymentItem { Type = type, Sum = sum, IsPrepay = words.Last() == "prepay" };
@@ -127,8 +129,7 @@ namespace FrontHost
         private void DeletePayment(string typeName)
         {
             var item = order.Payments.First(p => p.Type.Name == typeName);
-            if (processors.TryGetValue(item.Type.Name, out var processor))
-                processor.OnPaymentDeleting(order, item, null, this, this, this, null);
+            ProcessorOf(item.Type)?.OnPaymentDeleting(order, item, null, this, this, this, null);
             order.Payments.Remove(item);
             Changed(order);
             Show();
@@ -163,8 +164,7 @@ namespace FrontHost
             beforeDoCheque.OnNext((order, order.Payments, this, this));
             foreach (var item in order.Payments)
             {
-                if (processors.TryGetValue(item.Type.Name, out var processor))
-                    processor.Pay(item.Sum, order, item, Guid.NewGuid(), null, null, this, this, this, null);
+                ProcessorOf(item.Type)?.Pay(item.Sum, order, item, Guid.NewGuid(), null, null, this, this, this, null);
                 item.Status = PaymentStatus.Processed;
             }
             order.Status = OrderStatus.Closed;

@@ -87,8 +87,7 @@ namespace Resto.Front.Api.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class PluginLicenseModuleIdAttribute : Attribute
     {
-        public PluginLicenseModuleIdAttribute(int moduleId) { ModuleId = moduleId; }
-        public int ModuleId { get; }
+        public PluginLicenseModuleIdAttribute(int moduleId) { }
     }
 }
 
@@ -99,10 +98,7 @@ namespace Resto.Front.Api.Exceptions
         public PaymentActionFailedException(string message) : base(message) { }
     }
 
-    public class EntityUsingException : Exception
-    {
-        public EntityUsingException(string message) : base(message) { }
-    }
+    public class EntityUsingException : Exception { }
 }
 
 namespace Resto.Front.Api.Extensions
