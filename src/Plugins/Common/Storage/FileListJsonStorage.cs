@@ -44,7 +44,7 @@ namespace Resto.Front.Api.Plugins.Common.Storage
                 return items.FirstOrDefault(predicate);
         }
 
-        public void Add(T item, bool saveData = true)
+        public void Add(T item)
         {
             lock (listLock)
             {
@@ -52,7 +52,7 @@ namespace Resto.Front.Api.Plugins.Common.Storage
                 if (maxItemsCount > 0 && items.Count > maxItemsCount)
                     items.RemoveRange(0, items.Count - maxItemsCount);
                 _logger.Info($"Item {item.StorageId} added");
-                Changed(saveData);
+                Changed(true);
             }
         }
 
@@ -74,12 +74,12 @@ namespace Resto.Front.Api.Plugins.Common.Storage
             }
         }
 
-        public void RemoveAll(Func<T, bool> predicate, bool saveData = true)
+        public void RemoveAll(Func<T, bool> predicate)
         {
             lock (listLock)
             {
                 if (items.RemoveAll(x => predicate(x)) > 0)
-                    Changed(saveData);
+                    Changed(true);
             }
         }
 
