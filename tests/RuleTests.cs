@@ -98,7 +98,7 @@ namespace Talvedor.Tests
         }
 
         [Fact]
-        public async Task Send_RetriesADroppedConnectionAndReturnsAPlainErrorBodyAsItIs()
+        public async Task Send_RetriesADroppedConnectionAndReturnsAPlainErrorBodyAsItIsAndTheStatusForAnEmptyOne()
         {
             Server.Stop();
             var listener = new TcpListener(IPAddress.Loopback, Port);
@@ -108,16 +108,19 @@ namespace Talvedor.Tests
                 Reply(listener, null);
                 Reply(listener, "HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\n{}");
                 Reply(listener, "HTTP/1.1 500 Internal Server Error\r\nContent-Length: 4\r\nConnection: close\r\n\r\noops");
+                Reply(listener, "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
             });
             Run();
 
             var result = PaymentApi.Send("/goods", "[]", out var error, out var networkError);
             var failed = PaymentApi.Send("/goods", "[]", out var error2, out var networkError2);
+            var empty = PaymentApi.Send("/goods", "[]", out var error3, out var networkError3);
             await replies;
             listener.Stop();
 
             Assert.Equal(("{}", null, false), (result, error, networkError));
             Assert.Equal((null, "oops", false), (failed, error2, networkError2));
+            Assert.Equal((null, "The remote server returned an error: (502) Bad Gateway.", false), (empty, error3, networkError3));
         }
 
         /// <summary>

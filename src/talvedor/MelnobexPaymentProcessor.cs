@@ -75,10 +75,10 @@ namespace Resto.Front.Api.talvedor
                 throw new Exceptions.PaymentActionFailedException("Нельзя списывать бонусы");
             }
             var order = PluginContext.Operations.GetOrderById(orderId);
-            // When existing payments already equal ResultSum the order is fully covered, so a
+            // When existing payments already reach ResultSum the order is fully covered, so a
             // bonus item could only overpay; for example, ResultSum 1000 with payments of 600 and
-            // 400 is rejected.
-            if (order.Payments.Sum(x => x.Sum) == order.ResultSum)
+            // 400, or cash of 1200 with change, is rejected.
+            if (order.Payments.Sum(x => x.Sum) >= order.ResultSum)
             {
                 throw new Exceptions.PaymentActionFailedException("Нельзя добавить списание сверх суммы чека");
             }

@@ -241,8 +241,9 @@ namespace Resto.Front.Api.talvedor
                 {
                     _logger.Error($"WebException response: {PrepareForLog(error)}");
                     // Only bodies that start with '{' go through ExtractErrorMessage. Plain-text
-                    // bodies are returned as they are.
+                    // bodies are returned as they are, and an empty body gives the status message.
                     if (error.StartsWith("{")) error = ExtractErrorMessage(error);
+                    if (error.Length == 0) error = webex.Message;
                     network_error = false;
                     return null;
                 }

@@ -598,12 +598,11 @@ namespace Resto.Front.Api.talvedor
             var cheque_request = JsonConvert.DeserializeObject<ProcessSaleRequest>(JsonConvert.SerializeObject(data.cheque_request));
             cheque_request.type = 1;
             // The return points at the original sale through its doc_open_dt and move_id and gets
-            // a new move_id of its own. Its doc_open_dt is written as date only ("dd.MM.yyyy"),
-            // unlike the full timestamp used elsewhere.
+            // a new move_id of its own.
             cheque_request.return_doc_dt = cheque_request.doc_open_dt;
             cheque_request.return_move_id = cheque_request.move_id;
             cheque_request.move_id = Guid.NewGuid().ToString();
-            cheque_request.doc_open_dt = DateTime.Now.ToString("dd.MM.yyyy");
+            cheque_request.doc_open_dt = DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
             cheque_request.card_apply_dt = data.card_apply_dt.ToUniversalTime().ToString("dd.MM.yyyy HH:mm:ss");
             // Goods come from the service's last bill lines, with their discounted figures, rather
             // than from the current order. When no bill data is stored, the goods already in the
