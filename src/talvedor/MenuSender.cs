@@ -35,13 +35,13 @@ namespace Resto.Front.Api.talvedor
             // Passing a null group builds a synthetic root node. Only the root's inside list is
             // sent, so the root node itself never reaches the server.
             var top = GetMenu(null, hmenu.ProductGroups, hmenu.Products);
-            var r_str = PaymentApi.UploadMenu(top.inside, out var error);
+            var response = PaymentApi.UploadMenu(top.inside, out var error);
             // Failure comes from two places: a transport or HTTP error in error, or a positive
             // result_code in the parsed reply. Send leaves error null on success, so a server-side
             // rejection shows result_text.
-            if (!string.IsNullOrEmpty(error) || r_str.result_code > 0)
+            if (!string.IsNullOrEmpty(error) || response.result_code > 0)
             {
-                ctx.Item1.ShowErrorPopup(error ?? r_str.result_text);
+                ctx.Item1.ShowErrorPopup(error ?? response.result_text);
                 return;
             }
 
@@ -50,19 +50,19 @@ namespace Resto.Front.Api.talvedor
 
         private static MelnobexItem GetMenu(IProductGroup group, IReadOnlyList<IProductGroup> productGroups, IReadOnlyList<IProduct> products)
         {
-            var _res = new MelnobexItem() { is_group = true, name = group?.Name ?? "Корневая группа", SKU = group?.Id.ToString() ?? Guid.Empty.ToString(), code = group?.Number, inside = new List<MelnobexItem>()};
+            var node = new MelnobexItem() { is_group = true, name = group?.Name ?? "Корневая группа", SKU = group?.Id.ToString() ?? Guid.Empty.ToString(), code = group?.Number, inside = new List<MelnobexItem>()};
             // The products of a level are added first and the child groups after them. So each
             // group's inside lists its own products before its nested groups.
             foreach (var product in products)
             {
-                _res.inside.Add(new MelnobexItem() { code = product.Number, SKU = product.Id.ToString(), is_group = false, name = product.Name, price1 = product.Price });
+                node.inside.Add(new MelnobexItem() { code = product.Number, SKU = product.Id.ToString(), is_group = false, name = product.Name, price1 = product.Price });
             }
             foreach (var child in productGroups)
             {
-                _res.inside.Add(GetMenu(child, child.GetChildGroups(), child.GetChildProducts()));
+                node.inside.Add(GetMenu(child, child.GetChildGroups(), child.GetChildProducts()));
             }
             
-            return _res;
+            return node;
         }
     }
 }

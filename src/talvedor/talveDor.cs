@@ -782,11 +782,11 @@ namespace Resto.Front.Api.talvedor
             // "dd.MM.yyyy HH:mm:ss").
             if ((cardAndPhoneResult is BarcodeInputDialogResult) || (cardAndPhoneResult is CardInputDialogResult) || (cardAndPhoneResult is StringInputDialogResult))
             {
-                var barcodeOrCarddData = (cardAndPhoneResult as BarcodeInputDialogResult)?.Barcode ??
+                var barcodeOrCardData = (cardAndPhoneResult as BarcodeInputDialogResult)?.Barcode ??
                     (cardAndPhoneResult as CardInputDialogResult)?.Track2 ??
                     (cardAndPhoneResult as StringInputDialogResult)?.Result;
                 request.search_mode = 1;
-                request.search_value = barcodeOrCarddData;
+                request.search_value = barcodeOrCardData;
                 request.card_apply_dt = activation_date.ToUniversalTime().ToString("dd.MM.yyyy HH:mm:ss");
             }
 
@@ -850,9 +850,9 @@ namespace Resto.Front.Api.talvedor
         /// Re-prices the order with the service and stores the request and response in the record.
         /// Returns true when there is no record or the sale call succeeds, and false on a sale
         /// error. apply_discount clears the plugin discount first and sets the new one afterwards.
-        /// sum overrides bonus_out. enqueue_offlune queues a failed sale only when sum is null.
+        /// sum overrides bonus_out. enqueue_offline queues a failed sale only when sum is null.
         /// </summary>
-        public bool CalculateAndApplyDiscount((IOrder order, IOperationService operations, IViewManager views) ctx, MelnobexData data, bool apply_discount = true, decimal? sum = null, bool enqueue_offlune = false)
+        public bool CalculateAndApplyDiscount((IOrder order, IOperationService operations, IViewManager views) ctx, MelnobexData data, bool apply_discount = true, decimal? sum = null, bool enqueue_offline = false)
         {
             _logger.InfoOrder("CalculateAndApplyDiscount", ctx.order);
             if (apply_discount)
@@ -980,7 +980,7 @@ namespace Resto.Front.Api.talvedor
                     {
                         // The new sale request replaces any /processsale for this order already
                         // waiting in the queue, so only the latest one is replayed.
-                        if (enqueue_offlune && sum == null)
+                        if (enqueue_offline && sum == null)
                         {
                             chequeRequest.is_offline = true;
                             dataStorage.TryUpdateData(data.orderId, d =>
