@@ -89,7 +89,7 @@ namespace Resto.Front.Api.talvedor
             }
             catch (Exception ex)
             {
-                _logger.Error($"Error on dispose data storage", ex, nameof(Dispose));
+                _logger.Error("Error on dispose data storage", ex, nameof(Dispose));
             }
 
         }

@@ -45,7 +45,7 @@ namespace Resto.Front.Api.talvedor
 
         public void CollectData(Guid orderId, Guid paymentTypeId, Data.Security.IUser cashier, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
         {
-            _logger.InfoOrder($"CollectData", orderId, nameof(CollectData));
+            _logger.InfoOrder("CollectData", orderId, nameof(CollectData));
             var data = plugin.DataStorage.GetData(orderId);
             if (data == null)
             {
@@ -150,7 +150,7 @@ namespace Resto.Front.Api.talvedor
                 // discount_sum is reset to 0.
                 if (offline)
                 {
-                    _logger.InfoOrder($"Offline payment - we must clear discounts", order, nameof(OnPaymentDeleting));
+                    _logger.InfoOrder("Offline payment - we must clear discounts", order, nameof(OnPaymentDeleting));
                     talveDor.ClearDiscount(operationService, order);
                     plugin.DataStorage.TryUpdateData(order.Id, d =>
                     {
@@ -220,11 +220,11 @@ namespace Resto.Front.Api.talvedor
                 // that same condition.
                 if (!string.IsNullOrEmpty(error))
                 {
-                    _logger.InfoOrder($"Offline payment - we must clear discounts", order, nameof(Pay));
+                    _logger.InfoOrder("Offline payment - we must clear discounts", order, nameof(Pay));
                 }
                 if (!string.IsNullOrEmpty(error))
                 {
-                    _logger.InfoOrder($"We have error, recalculate", order, nameof(Pay));
+                    _logger.InfoOrder("We have error, recalculate", order, nameof(Pay));
                     // On error, bonus_out is reset, the record is flagged offline and for
                     // recalculate, redeem is cleared, and the error text is thrown so the payment
                     // is refused.

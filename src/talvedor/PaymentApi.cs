@@ -82,8 +82,7 @@ namespace Resto.Front.Api.talvedor
                 return null;
             }
 
-            var result = JsonConvert.DeserializeObject<SearchClientResponse>(result_str);
-            return result;
+            return JsonConvert.DeserializeObject<SearchClientResponse>(result_str);
         }
 
         /// <summary>
@@ -91,7 +90,6 @@ namespace Resto.Front.Api.talvedor
         /// </summary>
         public static ProcessSaleResponse ProcessSale(ProcessSaleRequest request, out string error, out bool network_error)
         {
-            network_error = false;
             var result_str = Send("/processsale", request, out error, out network_error);
             _logger.Info($"Network error is {network_error}", nameof(ProcessSale));
             if (!string.IsNullOrEmpty(error))
@@ -105,8 +103,7 @@ namespace Resto.Front.Api.talvedor
                 }
                 return null;
             }
-            var result = JsonConvert.DeserializeObject<ProcessSaleResponse>(result_str);
-            return result;
+            return JsonConvert.DeserializeObject<ProcessSaleResponse>(result_str);
         }
 
         /// <summary>
@@ -123,8 +120,7 @@ namespace Resto.Front.Api.talvedor
                 }
                 return null;
             }
-            var result = JsonConvert.DeserializeObject<ConfirmSaleResponse>(result_str);
-            return result;
+            return JsonConvert.DeserializeObject<ConfirmSaleResponse>(result_str);
         }
 
         /// <summary>
@@ -139,8 +135,7 @@ namespace Resto.Front.Api.talvedor
             {
                 return null;
             }
-            var result = JsonConvert.DeserializeObject<ProcessSaleResponse>(result_str);
-            return result;
+            return JsonConvert.DeserializeObject<ProcessSaleResponse>(result_str);
         }
 
         /// <summary>
@@ -155,8 +150,7 @@ namespace Resto.Front.Api.talvedor
             {
                 return null;
             }
-            var result = JsonConvert.DeserializeObject<ProcessSaleResponse>(result_str);
-            return result;
+            return JsonConvert.DeserializeObject<ProcessSaleResponse>(result_str);
         }
 
         /// <summary>
@@ -219,10 +213,9 @@ namespace Resto.Front.Api.talvedor
                     client.Encoding = Encoding.UTF8;
                     client.Headers.Add(HttpRequestHeader.ContentType, "application/json");
 
-                    var the_path = url + "?h=" + api_key;
                     // UploadString sends a POST. The UTF-8 Encoding set on the client is used both
                     // to encode the body and to decode the reply.
-                    var result = client.UploadString(the_path, request_string);
+                    var result = client.UploadString(url + "?h=" + api_key, request_string);
 
                     _logger.Info($"Response: {PrepareForLog(result)}");
 

@@ -771,9 +771,9 @@ namespace Resto.Front.Api.talvedor
             var activation_date = DateTime.Now;
             // Phone input uses search mode 0 and drops leading '+' signs. Example: "+12345" is
             // sent as "12345".
-            if (cardAndPhoneResult is PhoneInputDialogResult)
+            if (cardAndPhoneResult is PhoneInputDialogResult phoneResult)
             {
-                var phoneNumber = (cardAndPhoneResult as PhoneInputDialogResult)?.PhoneNumber;
+                var phoneNumber = phoneResult.PhoneNumber;
                 request.search_mode = 0;
                 request.search_value = phoneNumber.TrimStart('+');
             }
@@ -966,10 +966,9 @@ namespace Resto.Front.Api.talvedor
                         {
                             var bill_discount = chequeResponse._bill_data.discount;
                             _logger.InfoOrder($"Discount percent: {data.search_response?.discount_percent}, order sum {order.ResultSum}, discount: {bill_discount}", order);
-                            // Both bools are evaluated with the non-short-circuit &, which gives
-                            // the same result as &&. A zero discount is not applied here; it was
-                            // already cleared at the start when apply_discount is true.
-                            if (bill_discount > 0m & apply_discount)
+                            // A zero discount is not applied here; it was already cleared at the
+                            // start when apply_discount is true.
+                            if (bill_discount > 0m && apply_discount)
                             {
                                 SetDiscount(bill_discount, order, ctx.operations, null);
                             }
@@ -1007,7 +1006,7 @@ namespace Resto.Front.Api.talvedor
         private static List<GoodsDatum> FillGoodsData(IOrder order)
         {
             var result = new List<GoodsDatum>();
-            foreach (var orderItemProduct in order.Items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem).Where(orderItemProduct => orderItemProduct.Product.Type != ProductType.Ingredient && !orderItemProduct.Deleted))
+            foreach (var orderItemProduct in order.Items.OfType<IOrderProductItem>().Where(orderItemProduct => orderItemProduct.Product.Type != ProductType.Ingredient && !orderItemProduct.Deleted))
             {
                 var goodsItem = new GoodsDatum
                 {
@@ -1041,7 +1040,7 @@ namespace Resto.Front.Api.talvedor
 
             // Component lines take their quantity from the compound item's Amount, because
             // components carry their own prices but not a separate amount.
-            foreach (var orderItemCompoundProduct in order.Items.Where(a => a is IOrderCompoundItem).Select(a => a as IOrderCompoundItem).Where(orderItemProduct => !orderItemProduct.Deleted))
+            foreach (var orderItemCompoundProduct in order.Items.OfType<IOrderCompoundItem>().Where(orderItemProduct => !orderItemProduct.Deleted))
             {
                 var primaryComponent = orderItemCompoundProduct.PrimaryComponent;
                 if (primaryComponent != null)
