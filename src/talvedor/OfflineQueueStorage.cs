@@ -41,15 +41,15 @@ namespace Resto.Front.Api.talvedor
         }
 
         /// <summary>
-        /// Bit 0 marks the instance as disposed, and later calls to Dispose return at once.
+        /// 1 marks the instance as disposed, and later calls to Dispose return at once.
         /// </summary>
         private int disposeState = 0;
 
         public void Dispose()
         {
-            if ((disposeState & 1) != 0)
+            if (disposeState != 0)
                 return;
-            disposeState |= 1;
+            disposeState = 1;
 
             try
             {
