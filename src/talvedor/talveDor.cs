@@ -773,9 +773,8 @@ namespace Resto.Front.Api.talvedor
             // sent as "12345".
             if (cardAndPhoneResult is PhoneInputDialogResult phoneResult)
             {
-                var phoneNumber = phoneResult.PhoneNumber;
                 request.search_mode = 0;
-                request.search_value = phoneNumber.TrimStart('+');
+                request.search_value = phoneResult.PhoneNumber.TrimStart('+');
             }
             // Card, barcode and typed input all use search mode 1. The ?? chain takes the value of
             // whichever result type matched, and only this mode sets card_apply_dt (UTC,
